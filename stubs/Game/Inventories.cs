@@ -170,7 +170,7 @@ namespace ProjectM
         }
     }
 
-    /// <summary>Sorts the bag of the requested inventory: plain stacks of one item merge up to the max stack, then order by item.</summary>
+    /// <summary>Sorts the bag of the requested inventory: plain stacks of one item merge up to the max stack, then order by internal name.</summary>
     public class SortSingleInventorySystem : SystemBase
     {
         public EntityQuery _EventQuery;
@@ -206,7 +206,8 @@ namespace ProjectM
                     if (stack.Amount > 0) stacks.Add(stack);
                 }
                 int slot = InventoryUtilitiesServer.FirstBagSlot;
-                foreach (var stack in stacks.OrderBy(s => s.ItemType.GuidHash).ThenByDescending(s => s.Amount))
+                var gameData = World.GetExistingSystemManaged<GameDataSystem>();
+                foreach (var stack in stacks.OrderBy(s => gameData.NameOf(s.ItemType), StringComparer.Ordinal).ThenByDescending(s => s.Amount))
                     buffer[slot++] = stack;
             }
         }
