@@ -43,7 +43,15 @@ internal static class Host
         return output;
     }
 
-    /// <summary>What the last "show" printed for the 1-based slot.</summary>
-    internal static string Slot(string output, int slot) =>
-        output.Split('\n').Last(l => l.StartsWith($"slot {slot} (")).Split("): ", 2)[1].Trim();
+    /// <summary>What a "show" (the last one unless counted from 0) printed for the 1-based slot.</summary>
+    internal static string Slot(string output, int slot, int show = -1)
+    {
+        var lines = output.Split('\n').Where(l => l.StartsWith($"slot {slot} (")).ToList();
+        return lines[show < 0 ? lines.Count - 1 : show].Split("): ", 2)[1].Trim();
+    }
+
+    /// <summary>How many of the item the last "show" listed, over all slots.</summary>
+    internal static int Total(string output, string item) =>
+        Enumerable.Range(1, 32).Select(s => Slot(output, s)).Where(l => l.StartsWith(item + " x"))
+            .Sum(l => int.Parse(l.Split(' ')[1].Substring(1)));
 }
