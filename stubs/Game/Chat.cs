@@ -38,7 +38,7 @@ namespace ProjectM
                 if (text.StartsWith("."))
                 {
                     VampireCommandFramework.CommandRegistry.Handle(
-                        new VampireCommandFramework.ChatCommandContext(em, user, from.User, from.Character), text);
+                        new VampireCommandFramework.ChatCommandContext(em, user, from.Character), text);
                     continue;
                 }
                 var line = new FixedString512Bytes(user.CharacterName + ": " + text);

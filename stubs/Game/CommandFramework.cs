@@ -26,17 +26,14 @@ namespace VampireCommandFramework
         {
             Name = name;
             Usage = usage;
-            Description = description;
         }
         public string Name { get; }
         public string Usage { get; }
-        public string Description { get; }
     }
 
     public class VChatEvent
     {
         public User User { get; internal set; }
-        public Entity SenderUserEntity { get; internal set; }
         public Entity SenderCharacterEntity { get; internal set; }
     }
 
@@ -44,10 +41,10 @@ namespace VampireCommandFramework
     {
         private readonly EntityManager _em;
 
-        public ChatCommandContext(EntityManager em, User user, Entity userEntity, Entity characterEntity)
+        public ChatCommandContext(EntityManager em, User user, Entity characterEntity)
         {
             _em = em;
-            Event = new VChatEvent { User = user, SenderUserEntity = userEntity, SenderCharacterEntity = characterEntity };
+            Event = new VChatEvent { User = user, SenderCharacterEntity = characterEntity };
         }
 
         public VChatEvent Event { get; }

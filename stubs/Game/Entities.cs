@@ -30,13 +30,9 @@ namespace Unity.Entities
         // Type indexes are handed out in order of first use, as a stand-in for Unity's TypeManager.
         private static readonly List<Type> Types = new List<Type> { null };
         public int TypeIndex;
-        public AccessMode AccessModeType;
 
-        public ComponentType(Il2CppSystem.Type type, AccessMode accessMode = AccessMode.ReadWrite)
-        {
-            TypeIndex = IndexOf(type.ManagedType);
-            AccessModeType = accessMode;
-        }
+        // Access modes are not enforced here.
+        public ComponentType(Il2CppSystem.Type type, AccessMode accessMode = AccessMode.ReadWrite) => TypeIndex = IndexOf(type.ManagedType);
 
         public static ComponentType ReadOnly<T>() => new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<T>(), AccessMode.ReadOnly);
         public static ComponentType ReadWrite<T>() => new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<T>());
@@ -154,7 +150,6 @@ namespace Unity.Entities
         private readonly List<T> _items;
         internal DynamicBuffer(List<T> items) => _items = items;
         public int Length => _items.Count;
-        public bool IsCreated => _items != null;
         public T this[int index]
         {
             get => _items[index];

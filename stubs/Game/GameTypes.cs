@@ -73,7 +73,7 @@ namespace ProjectM.Network
         public const int EventId_SortSingleInventoryEvent = 3;
     }
 
-    public enum ItemTransferMethod { Normal, Split }
+    public enum ItemTransferMethod { Normal }
 
     public struct MoveItemBetweenInventoriesEvent
     {
@@ -117,7 +117,6 @@ namespace ProjectM.Network
     {
         public ulong PlatformId;
         public FixedString64Bytes CharacterName;
-        public Entity LocalCharacter;
         public bool IsConnected;
     }
 }
@@ -135,7 +134,6 @@ namespace ProjectM
     public struct PlayerCharacter
     {
         public Entity UserEntity;
-        public FixedString64Bytes Name;
     }
 
     /// <summary>On an inventory: who owns it.</summary>

@@ -43,8 +43,8 @@ namespace ProjectM
             User = em.CreateEntity(ComponentType.ReadWrite<User>());
             Character = em.CreateEntity(ComponentType.ReadWrite<PlayerCharacter>(), ComponentType.ReadWrite<NetworkId>(),
                 ComponentType.ReadWrite<Equipment>());
-            em.SetComponentData(User, new User { PlatformId = platformId, CharacterName = new FixedString64Bytes(characterName), LocalCharacter = Character });
-            em.SetComponentData(Character, new PlayerCharacter { UserEntity = User, Name = new FixedString64Bytes(characterName) });
+            em.SetComponentData(User, new User { PlatformId = platformId, CharacterName = new FixedString64Bytes(characterName) });
+            em.SetComponentData(Character, new PlayerCharacter { UserEntity = User });
             em.SetComponentData(Character, new NetworkId { Value = 1 });
             AddInventory(em, Character);
             Chest = em.CreateEntity(ComponentType.ReadWrite<NetworkId>());
