@@ -95,7 +95,8 @@ namespace PinVentory
 
         /// <summary>
         /// Everything goes back to the slot it was hidden from. If that slot now holds the same item, the two stacks
-        /// are joined; anything else there is moved to a free bag slot first, so nothing is lost and nothing is added.
+        /// are joined up to the max stack; anything else there is moved to a free bag slot first, so nothing is lost
+        /// and nothing is added.
         /// </summary>
         internal void RestoreExact(EntityManager em)
         {
@@ -115,6 +116,9 @@ namespace PinVentory
                 {
                     InventoryBuffer restored = entry.Value;
                     restored.Amount += moved.Amount;
+                    // The slot keeps at most the max stack. For example, with max 100, 20 hidden and 100
+                    // sorted into the slot leave 100 there and move 20 on.
+                    MoveOver(buffer, index, ref restored, ServerSide.MaxStack(restored.ItemType));
                     buffer[index] = restored;
                     BySlotIndex.Remove(index);
                     continue;
@@ -126,8 +130,17 @@ namespace PinVentory
                     int free = FirstFreeBagSlot(buffer, index);
                     if (free < 0)
                     {
+                        // The pinned stack then tops up other bag stacks of its item as far as they take it.
+                        InventoryBuffer pinned = entry.Value;
+                        MoveOver(buffer, index, ref pinned, 0);
+                        if (pinned.Amount <= 0)
+                        {
+                            BySlotIndex.Remove(index);
+                            continue;
+                        }
+                        BySlotIndex[index] = pinned;
                         PinVentoryPlugin.Logger.LogError(_context + ": NO FREE SLOT for " + buffer[index].ItemType.GuidHash +
-                            " x" + buffer[index].Amount + "; pinned " + entry.Value.ItemType.GuidHash + " x" + entry.Value.Amount +
+                            " x" + buffer[index].Amount + "; pinned " + pinned.ItemType.GuidHash + " x" + pinned.Amount +
                             " stays hidden in memory.");
                         // The entry stays in BySlotIndex, so the pinned stack is not written over
                         // the item in the slot.
@@ -150,6 +163,31 @@ namespace PinVentory
             for (int i = 0; i < buffer.Length; i++)
                 if (buffer[i].Amount <= 0 && buffer[i].ItemType.GuidHash == 0) return buffer[i];
             return default;
+        }
+
+        /// <summary>
+        /// Moves what the stack holds above keep onto other bag stacks of the same item, up to the max stack, then
+        /// what is still over into a free bag slot. Only a plain stack of a known item is moved.
+        /// </summary>
+        private static void MoveOver(DynamicBuffer<InventoryBuffer> buffer, int except, ref InventoryBuffer stack, int keep)
+        {
+            int max = ServerSide.MaxStack(stack.ItemType);
+            if (max <= 0 || !ServerSide.IsPlainStack(stack)) return;
+            for (int i = HotbarSlots; stack.Amount > keep && i < buffer.Length; i++)
+            {
+                InventoryBuffer other = buffer[i];
+                if (i == except || other.Amount >= max || other.ItemType.GuidHash != stack.ItemType.GuidHash || !ServerSide.IsPlainStack(other)) continue;
+                int moved = Math.Min(stack.Amount - keep, max - other.Amount);
+                other.Amount += moved;
+                stack.Amount -= moved;
+                buffer[i] = other;
+            }
+            int free = stack.Amount > keep ? FirstFreeBagSlot(buffer, except) : -1;
+            if (free < 0) return;
+            InventoryBuffer rest = stack;
+            rest.Amount -= keep;
+            stack.Amount = keep;
+            buffer[free] = rest;
         }
 
         private static int FirstFreeBagSlot(DynamicBuffer<InventoryBuffer> buffer, int except)

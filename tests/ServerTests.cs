@@ -79,7 +79,24 @@ public class ServerTests
             """);
         Assert.Contains("[chat] [PinVentory] Not enough free slots to arrange your pinned items, so the game's normal sort was kept. Nothing was lost.", output);
         Assert.Equal(200, Host.Total(output, "Item_Ingredient_Mineral_SilverOre"));
+        // The 20 kept back join the full stack the sort put into slot 9 only up to the max stack.
+        Assert.Equal("Item_Ingredient_Mineral_SilverOre x100", Host.Slot(output, 9).Split(" | ")[0]);
+        Assert.Equal("Item_Ingredient_Mineral_SilverOre x100", Host.Slot(output, 10).Split(" | ")[0]);
         Assert.Equal(30, Host.Total(output, "Item_Weapon_Sword_T01_Bone"));
+
+        // Stone lands in slot 9 of a full bag: the 20 kept back top up the other stack of their item.
+        output = Host.Run(Host.Folder(), """
+            give Item_Ingredient_Wood_Standard 200
+            give Item_Ingredient_Stone 70
+            give Item_Weapon_Sword_T01_Bone 29
+            chat .pin add 9 20
+            wait 0.3
+            open
+            sort
+            show
+            """);
+        Assert.Equal(200, Host.Total(output, "Item_Ingredient_Wood_Standard"));
+        Assert.Equal(70, Host.Total(output, "Item_Ingredient_Stone"));
     }
 
     private const string ChestBeside = ThreeStacks + """
