@@ -232,9 +232,9 @@ namespace PinVentory
             {
                 // Indices 0-7 are the hotbar (slots 1-8), so the bag is searched first and hotbar
                 // items move only when the bag has none.
-                var from = pass == 0 ? 8 : 0;
+                var from = pass == 0 ? HiddenStacks.HotbarSlots : 0;
                 // Keeps the hotbar pass in range for inventories shorter than 8 slots.
-                var to = pass == 0 ? buffer.Length : Math.Min(8, buffer.Length);
+                var to = pass == 0 ? buffer.Length : Math.Min(HiddenStacks.HotbarSlots, buffer.Length);
                 for (var i = from; i < to; i++)
                 {
                     var inSlot = buffer[i];

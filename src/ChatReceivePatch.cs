@@ -13,7 +13,6 @@ namespace PinVentory;
 [HarmonyPatch]
 internal static class ChatReceivePatch
 {
-    private const string Marker = "[[PinVentory]]";
     /// <summary>The start of the greeting that ServerConnectPatch sends.</summary>
     private const string Greeting = "PinVentory is active on this server.";
 
@@ -28,10 +27,10 @@ internal static class ChatReceivePatch
             foreach (Entity entity in entities)
             {
                 string text = em.GetComponentData<ChatMessageServerEvent>(entity).MessageText.ToString();
-                if (text.StartsWith(Marker, StringComparison.Ordinal))
+                if (text.StartsWith(ServerLink.Marker, StringComparison.Ordinal))
                 {
                     em.DestroyEntity(entity);
-                    ClientLink.OnHidden(text.Substring(Marker.Length));
+                    ClientLink.OnHidden(text.Substring(ServerLink.Marker.Length));
                 }
                 else if (text.StartsWith(Greeting, StringComparison.Ordinal))
                 {

@@ -146,7 +146,7 @@ internal static class GameAccess
             em.SetComponentData(info, new ChatMessageEvent
             {
                 MessageType = ChatMessageType.Whisper,
-                MessageText = new FixedString512Bytes("[[PinVentory]]" + text)
+                MessageText = new FixedString512Bytes(ServerLink.Marker + text)
             });
             em.SetComponentData(info, new NetworkEventType
             {

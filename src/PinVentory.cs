@@ -31,7 +31,7 @@ namespace PinVentory
     [HarmonyPatch]
     internal static class ServerLink
     {
-        private const string Marker = "[[PinVentory]]";
+        internal const string Marker = "[[PinVentory]]";
 
         /// <summary>
         /// Runs first among prefixes so hidden messages are removed before the chat system or other

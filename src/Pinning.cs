@@ -147,7 +147,7 @@ internal static class Pinning
             && bag.TryGetHoveredEntry(ref entry) && entry != null)
         {
             // The hotbar takes the first 8 slots of the inventory.
-            index = bag.HoveredEntryIndex + 8;
+            index = bag.HoveredEntryIndex + GameAccess.FirstBagIndex;
             return true;
         }
 

@@ -13,7 +13,7 @@ namespace PinVentory
         private static void Postfix(ServerBootstrapSystem __instance, Stunlock.Network.NetConnectionId netConnectionId)
         {
             // EnsurePatched acts only on its first call, and later joins return at once.
-            KindredLogisticsSupport.EnsurePatched(new Harmony("com.zenroVel.PinVentory")); // after every plugin has loaded
+            KindredLogisticsSupport.EnsurePatched(new Harmony(PinVentoryPlugin.PluginGUID)); // after every plugin has loaded
             try
             {
                 // Any failure in the lookup only skips the greeting and is logged.
