@@ -90,7 +90,7 @@ namespace PinVentory
                         // An arrival paired with a change of the same item and amount in the
                         // same player's inventories is a move among them and is ignored.
                         var sourceChange = removed == null ? -1 :
-                            removed.FindIndex(o => o.Item1 == incoming.Item1 && o.Item2 == incoming.Item2);
+                            removed.FindIndex(o => o.item == incoming.item && o.amount == incoming.amount);
                         // Each departure pairs with at most one arrival, because it is removed
                         // once matched.
                         if (sourceChange >= 0)

@@ -82,11 +82,11 @@ internal static class GameAccess
     internal static unsafe bool TryGetNetworkId(EntityManager em, Entity entity, out NetworkId id)
     {
         id = default;
-        var type = new ComponentType(Il2CppType.Of<ProjectM.Network.NetworkId>(), ComponentType.AccessMode.ReadOnly);
+        var type = new ComponentType(Il2CppType.Of<NetworkId>(), ComponentType.AccessMode.ReadOnly);
         if (!em.HasComponent(entity, type))
             return false;
         // The raw pointer read is only valid after the HasComponent check above.
-        id = *(ProjectM.Network.NetworkId*)em.GetComponentDataRawRO(entity, type.TypeIndex);
+        id = *(NetworkId*)em.GetComponentDataRawRO(entity, type.TypeIndex);
         return true;
     }
 

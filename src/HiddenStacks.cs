@@ -45,50 +45,48 @@ namespace PinVentory
             var hidden = new HiddenStacks(character, inventory, platformId, context);
             DynamicBuffer<InventoryBuffer> buffer = em.GetBuffer<InventoryBuffer>(inventory);
 
+            // Copies an entry that already counts as empty in this buffer, and falls back to
+            // default only when no slot is empty.
+            var blank = EmptyEntry(buffer);
+
+            foreach (ServerPin pin in ServerPinStore.Get(platformId).Pins)
             {
-                // Copies an entry that already counts as empty in this buffer, and falls back to
-                // default only when no slot is empty.
-                var blank = EmptyEntry(buffer);
+                // Pin slots count from 1 and buffer indices from 0, so slot 3 is index 2.
+                int index = pin.Slot - 1;
+                // Only a slot that still holds the pinned item is hidden.
+                if (!ServerPinStore.Holds(buffer, pin.Slot, pin.ItemGuid))
+                    continue;
 
-                foreach (ServerPin pin in ServerPinStore.Get(platformId).Pins)
+                InventoryBuffer entry = buffer[index];
+                // A target of zero or less pins the whole stack. For example, 100 in the slot
+                // with a target of 20 gives keep 20: 20 are hidden and 80 stay in the slot.
+                int keep = pin.Target > 0 ? Math.Min(entry.Amount, pin.Target) : entry.Amount;
+
+                // A stack that is not plain is never split. It is hidden whole even when it is
+                // above the target.
+                if (keep < entry.Amount && ServerSide.IsPlainStack(entry))
                 {
-                    // Pin slots count from 1 and buffer indices from 0, so slot 3 is index 2.
-                    int index = pin.Slot - 1;
-                    // Only a slot that still holds the pinned item is hidden.
-                    if (!ServerPinStore.Holds(buffer, pin.Slot, pin.ItemGuid))
-                        continue;
-
-                    InventoryBuffer entry = buffer[index];
-                    // A target of zero or less pins the whole stack. For example, 100 in the slot
-                    // with a target of 20 gives keep 20: 20 are hidden and 80 stay in the slot.
-                    int keep = pin.Target > 0 ? Math.Min(entry.Amount, pin.Target) : entry.Amount;
-
-                    // A stack that is not plain is never split. It is hidden whole even when it is
-                    // above the target.
-                    if (keep < entry.Amount && ServerSide.IsPlainStack(entry))
-                    {
-                        // The rest of the stack stays where it is, the sort moves that as it did before.
-                        var pinned = entry;
-                        pinned.Amount = keep;
-                        var rest = entry;
-                        rest.Amount = entry.Amount - keep;
-                        hidden.BySlotIndex[index] = pinned;
-                        buffer[index] = rest;
-                    }
-                    else
-                    {
-                        hidden.BySlotIndex[index] = entry;
-                        buffer[index] = blank;
-                    }
+                    // The rest of the stack stays where it is, the sort moves that as it did before.
+                    var pinned = entry;
+                    pinned.Amount = keep;
+                    var rest = entry;
+                    rest.Amount = entry.Amount - keep;
+                    hidden.BySlotIndex[index] = pinned;
+                    buffer[index] = rest;
                 }
-
-                // A null result tells the caller there is nothing to restore.
-                if (hidden.BySlotIndex.Count == 0)
-                    return keepIfEmpty ? hidden : null;
-
-                PinVentoryPlugin.Logger.LogInfo(context + ": hid " +
-                    string.Join(", ", hidden.BySlotIndex.Select(e => "slot " + (e.Key + 1) + " " + e.Value.ItemType.GuidHash + " x" + e.Value.Amount)) + ".");
+                else
+                {
+                    hidden.BySlotIndex[index] = entry;
+                    buffer[index] = blank;
+                }
             }
+
+            // A null result tells the caller there is nothing to restore.
+            if (hidden.BySlotIndex.Count == 0)
+                return keepIfEmpty ? hidden : null;
+
+            PinVentoryPlugin.Logger.LogInfo(context + ": hid " +
+                string.Join(", ", hidden.BySlotIndex.Select(e => "slot " + (e.Key + 1) + " " + e.Value.ItemType.GuidHash + " x" + e.Value.Amount)) + ".");
 
             return hidden;
         }

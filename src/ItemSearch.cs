@@ -104,10 +104,9 @@ internal static class ItemSearch
                 continue; // Not actually an item.
             }
 
-            FixedString128Bytes fixedName = default;
             // The lookup's result is ignored, so the internal name stays at its default when the
             // lookup fails.
-            registry._PrefabLookupMap.TryGetFixedName(guid, out fixedName);
+            registry._PrefabLookupMap.TryGetFixedName(guid, out FixedString128Bytes fixedName);
 
             string displayName = Localization.Get(managedData.Name, false);
 

@@ -104,8 +104,8 @@ namespace PinVentory
                     if (parts.Length < 2 || parts[1] != "1")
                     {
                         PinVentoryPlugin.Logger.LogWarning(user.CharacterName.ToString() + " uses protocol " +
-                            (parts.Length > 1 ? parts[1] : "?") + ", the server uses " + "1" +
-                            ". Client and server should use the same PinVentory version.");
+                            (parts.Length > 1 ? parts[1] : "?") +
+                            ", the server uses 1. Client and server should use the same PinVentory version.");
                     }
                     break;
 
@@ -114,7 +114,7 @@ namespace PinVentory
                     var data = ServerPinStore.Get(platformId);
                     data.Enabled = !data.Enabled;
                     ServerPinStore.Save(platformId);
-                    Send(em, user, ("toggled " + (data.Enabled ? 1 : 0)));
+                    Send(em, user, "toggled " + (data.Enabled ? 1 : 0));
                     break;
                 }
 
@@ -123,7 +123,7 @@ namespace PinVentory
                     var data = ServerPinStore.Get(platformId);
                     data.AutoArrange = !data.AutoArrange;
                     ServerPinStore.Save(platformId);
-                    Send(em, user, ("autotoggled " + (data.AutoArrange ? 1 : 0)));
+                    Send(em, user, "autotoggled " + (data.AutoArrange ? 1 : 0));
                     break;
                 }
 
@@ -134,7 +134,7 @@ namespace PinVentory
                     if (parts.Length >= 2 && int.TryParse(parts[1], out var slot))
                     {
                         var result = ServerPinStore.Unpin(platformId, slot);
-                        Send(em, user, ("result " + result.ToWire()));
+                        Send(em, user, "result " + result.ToWire());
                     }
                     break;
                 }
@@ -158,7 +158,7 @@ namespace PinVentory
                         PinVentoryPlugin.Logger.LogWarning("Malformed client message: " + body);
                         return;
                     }
-                    Send(em, user, ("result " + result.ToWire()));
+                    Send(em, user, "result " + result.ToWire());
                     break;
                 }
 

@@ -21,12 +21,12 @@ internal static class RuleStore
     /// <summary>
     /// Same folder as the off flag, so both files go together.
     /// </summary>
-    static readonly string FilePath = Path.Combine(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "PinVentory"), "rules.json");
+    static readonly string FilePath = Path.Combine(Path.Combine(BepInEx.Paths.ConfigPath, "PinVentory"), "rules.json");
     static readonly JsonSerializerOptions IndentedJson = new JsonSerializerOptions { WriteIndented = true };
 
     // Off switch: a marker file next to the rules, so the file format stays
     // the plain rule list.
-    static readonly string OffFlagPath = Path.Combine(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "PinVentory"), "toggled-off");
+    static readonly string OffFlagPath = Path.Combine(Path.Combine(BepInEx.Paths.ConfigPath, "PinVentory"), "toggled-off");
 
     internal static bool Toggle()
     {
