@@ -26,7 +26,7 @@ namespace PinVentory
     // Hidden server/client messages. A message whose text begins with "[[PinVentory]]" is
     // stripped from chat and handled here:
     //   client -> server: ready <version> | toggle | auto | remove <slot> | add <slot> <amount>
-    //                     | set <slot> <amount> | hotkey <slot> now|...
+    //                     | set <slot> <item guid> | hotkey <slot> now|...
     //   server -> client: toggled 0|1 | autotoggled 0|1 | result <...> | error inventory
     [HarmonyPatch]
     internal static class ServerLink
